@@ -212,7 +212,7 @@ namespace UnityEngine
                 r = n;
                 return true;
             }
-            if (!t.IsValueType && !t.IsSerializable) return false;
+            if (!t.IsValueType && (t.Attributes & TypeAttributes.Serializable) == 0) return false;
             object copy = t.IsValueType ? v : RuntimeHelpers.GetUninitializedObject(t);
             for (Type b = t; b != null && b != typeof(object) && b != typeof(ValueType); b = b.BaseType)
                 foreach (FieldInfo f in b.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
