@@ -15,5 +15,24 @@ namespace Tests
             Assert.True(Data.Loaded);
             Assert.True(File.Exists(Path.Combine(BepInEx.Paths.ConfigPath, "dalvolin.Wavekeeper.cfg")));
         }
+
+        [Fact]
+        public void AMissingOrBrokenBoardFileIsLoggedWithItsReason()
+        {
+            Game.Run();
+            string dir = Directory.CreateTempSubdirectory("wk").FullName;
+            int n = Data.Pieces.Count;
+            try
+            {
+                string log = BoardTests.Out(() => Data.Load(dir));
+                File.WriteAllText(Path.Combine(dir, "board.json"), "{\"pieces\": [1 2]}");
+                log += BoardTests.Out(() => Data.Load(dir));
+                Assert.Matches(@"\[Error *: Wavekeeper\] \[data\] could not read the board files next to the dll: .*board\.json", log);
+                Assert.Contains("[data] could not read the board files next to the dll: expected ',' or ']' at", log);
+                Assert.DoesNotContain("[data] board ", log);
+                Assert.Equal(n, Data.Pieces.Count);
+            }
+            finally { Directory.Delete(dir, true); }
+        }
     }
 }
