@@ -278,8 +278,9 @@ internal static class Surf
   // into a leap once the boat is afloat.
   internal static void Tick(Ship ship, Rigidbody body, ZNetView nview)
   {
-    // Switching ships drops any charge or jump held for the old one.
-    if (ship != _ship) { _ship = ship; _charging = false; _jumping = false; }
+    // Switching ships, or coming back after Tick stopped running (the rider let go), drops any charge or jump held
+    // before.
+    if (ship != _ship || Time.time - _tickAt > ComboStep) { _ship = ship; _charging = false; _charge = 0f; _jumping = false; }
 
     _tickAt = Time.time;
     float now = Time.time;

@@ -92,6 +92,16 @@ namespace Tests
         }
 
         [Fact]
+        public void LettingGoDropsTheChargeAndTheJumpForTheNextRide()
+        {
+            Ride(0, 0f);
+            string o = Game.Run("hold Jump 1.2", "wait 0.5", "leave", "wait 3", "use", "wait 0.5");
+            Assert.DoesNotContain("landed", o);
+            Assert.Empty(Me.GetSEMan().GetStatusEffects());
+            Assert.DoesNotContain("leap", Game.Run("hold Jump 1.0", "leave", "wait 3", "use", "wait 0.5"));
+        }
+
+        [Fact]
         public void HostileWithin40mAddsItsPartPassiveOrFarDoesNot()
         {
             Ride(0, 0f);
