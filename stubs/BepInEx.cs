@@ -69,7 +69,6 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin _owner;
         public string ConfigFilePath { get; }
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath;
@@ -196,7 +195,5 @@ namespace BepInEx.Logging
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
-        public void LogMessage(object data) => Log("Message", data);
-        public void LogDebug(object data) => Log("Debug", data);
     }
 }

@@ -80,7 +80,7 @@ public class EnvMan : MonoBehaviour
     public float GetWindIntensity() => m_wind;
 }
 
-public enum LiquidType { Water, Tar }
+public enum LiquidType { Water }
 
 public static class Floating
 {
@@ -91,8 +91,6 @@ public static class Floating
 
 public struct ZDOID
 {
-    public long UserID;
-    public uint ID;
 }
 
 public class ZDO
@@ -130,13 +128,11 @@ public class ZNetView : MonoBehaviour
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
 public class StatusEffect : ScriptableObject
@@ -315,7 +311,6 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
-            public float m_weight = 1f;
             public PieceTable m_buildPieces;
         }
     }
@@ -427,8 +422,6 @@ public class ShipControlls : MonoBehaviour, Hoverable, Interactable
 
     public Ship GetShip() => m_ship;
     public string GetHoverText() => Localization.instance.Localize("[$KEY_Use] " + m_hoverText);
-    public string GetHoverName() => m_hoverText;
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     // Asks the owner for control; from further than m_maxUseRange, nothing.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -29,7 +29,6 @@ namespace UnityEngine
             return an || bn ? an && bn : ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override string ToString() => name + " (" + GetType().Name + ")";
 
         // Assets are copied field by field; a type with arrays of its own copies them in OnCloned.
@@ -86,7 +85,6 @@ namespace UnityEngine
         public int layer;
         public Transform transform { get; private set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -102,7 +100,6 @@ namespace UnityEngine
 
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public GameObject gameObject => this;
 
         public void SetActive(bool value)
         {
@@ -122,7 +119,6 @@ namespace UnityEngine
 
         internal IEnumerable<Component> Live => comps.Where(c => !c.destroyed);
         public T GetComponent<T>() => Live.OfType<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => Live.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => Live.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
@@ -230,7 +226,6 @@ namespace UnityEngine
         public Transform transform => go.transform;
         public override string name { get => go.name; set => go.name = value; }
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
@@ -261,11 +256,9 @@ namespace UnityEngine
 
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public Transform root => _parent == null ? this : _parent.root;
-        public int childCount => kids.Count;
         public Transform GetChild(int index) => kids[index];
         public IEnumerator GetEnumerator() => kids.ToArray().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position, scale = lossyScale;
@@ -301,7 +294,6 @@ namespace UnityEngine
             get => _parent == null ? _lr : _parent.rotation * _lr;
             set => _lr = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => _parent == null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
 
         public Matrix4x4 localToWorldMatrix
@@ -315,7 +307,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
         public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
@@ -342,7 +333,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, deltaTime, fixedDeltaTime = 0.02f, unscaledTime;
+        public static float time, deltaTime, fixedDeltaTime = 0.02f;
         public static int frameCount;
     }
 
@@ -363,9 +354,6 @@ namespace UnityEngine
         private Vector3 _accel, _spin;
 
         public Vector3 centerOfMass { get => _comSet ? _com : Vector3.zero; set { _com = value; _comSet = true; } }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
 
         // VelocityChange and Impulse change the velocity at once, Force and Acceleration over the next step.
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
@@ -380,7 +368,6 @@ namespace UnityEngine
             else if (mode == ForceMode.Impulse) angularVelocity += torque / mass;
             else _spin += mode == ForceMode.Force ? torque / mass : torque;
         }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
 
         internal void Step(float dt)
         {
@@ -465,7 +452,6 @@ namespace UnityEngine
             Time.deltaTime = dt;
             Time.fixedDeltaTime = dt;
             Time.time += dt;
-            Time.unscaledTime = Time.time;
             Time.frameCount++;
             BeforeFixedUpdate?.Invoke();
             Broadcast("FixedUpdate");

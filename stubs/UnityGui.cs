@@ -10,7 +10,7 @@ namespace UnityEngine
         public static int width = 1920, height = 1080;
     }
 
-    public enum EventType { MouseDown, MouseUp, KeyDown = 4, KeyUp, Repaint = 7, Layout }
+    public enum EventType { Repaint = 7 }
 
     public class Event
     {
@@ -61,7 +61,6 @@ namespace UnityEngine
         // For the host: the key goes down this frame and up again at its end.
         public static void Press(KeyCode key) => Down.Add(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKey(KeyCode key) => Down.Contains(key);
         internal static void EndFrame() => Down.Clear();
     }
 }
@@ -82,10 +81,10 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
+    public enum TextAlignmentOptions { TopLeft, Center = 4 }
     public enum TextWrappingModes { NoWrap, Normal }
     [System.Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyles { Bold = 1 }
 
     public class TMP_Text : Graphic
     {

@@ -7,18 +7,18 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox, Trilight, Flat = 3, Custom }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum AmbientMode { Skybox, Flat = 3 }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor, Depth, Nothing }
-    public enum LightType { Spot, Directional, Point }
-    public enum RenderTextureFormat { ARGB32, Default = 7 }
-    public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum TextureFormat { RGB24 = 3, RGBA32, ARGB32 }
-    public enum TextureWrapMode { Repeat, Clamp }
+    public enum CameraClearFlags { Skybox = 1, SolidColor }
+    public enum LightType { Directional = 1, Point }
+    public enum RenderTextureFormat { ARGB32 }
+    public enum RenderTextureReadWrite { sRGB = 2 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum TextureWrapMode { Repeat }
 
     public sealed class Mesh : Object
     {
@@ -40,7 +40,6 @@ namespace UnityEngine
         }
 
         public Vector3[] vertices { get => Read(_v, "vertices"); set => _v = (Vector3[])value.Clone(); }
-        public Vector3[] normals { get => Read(_n, "normals"); set => _n = (Vector3[])value.Clone(); }
         public Vector2[] uv { get => Read(_uv, "uv"); set => _uv = (Vector2[])value.Clone(); }
         public int vertexCount => _v.Length;
 
@@ -113,51 +112,18 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        [NonSerialized] private Mesh _own;
-
-        // Like Unity, the first read of mesh gives this filter a copy of its own.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && sharedMesh != _own)
-                {
-                    string n = sharedMesh.name;
-                    _own = sharedMesh = Instantiate(sharedMesh);
-                    _own.name = n + " Instance";
-                }
-                return sharedMesh;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public class Renderer : Component
     {
         public bool enabled = true;
         private Material[] _mats = new Material[0];
-        [NonSerialized] private Material _own;
 
         public Material[] sharedMaterials { get => (Material[])_mats.Clone(); set => _mats = value != null ? (Material[])value.Clone() : new Material[0]; }
         public Material sharedMaterial
         {
             get => _mats.Length > 0 ? _mats[0] : null;
             set { if (_mats.Length == 0) _mats = new Material[1]; _mats[0] = value; }
-        }
-        // Like Unity, the first read gives this renderer a copy of its own.
-        public Material material
-        {
-            get
-            {
-                Material m = sharedMaterial;
-                if (m != null && m != _own)
-                {
-                    _own = new Material(m) { name = m.name + " (Instance)" };
-                    sharedMaterial = _own;
-                }
-                return sharedMaterial;
-            }
-            set => sharedMaterial = value;
         }
 
         internal virtual Mesh DrawnMesh => null;
@@ -313,12 +279,6 @@ namespace UnityEngine
         }
         public Color GetPixel(int x, int y) => px[At(x, y)];
         public void SetPixel(int x, int y, Color color) => px[At(x, y)] = color;
-        public Color[] GetPixels() => (Color[])px.Clone();
-        public void SetPixels(Color[] colors)
-        {
-            if (colors.Length < px.Length) throw new ArgumentException("Array size must be at least width*height");
-            Array.Copy(colors, px, px.Length);
-        }
         public void Apply() { }
 
         // Copies a rectangle of RenderTexture.active to (destX, destY); pixels outside either texture are skipped.
@@ -427,6 +387,5 @@ namespace UnityEngine
         // The stand-in's world names its own layers here, as a project's tag manager would.
         public static void SetLayerName(int layer, string name) => Names[layer] = name;
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
-        public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(Names, layerName);
     }
 }

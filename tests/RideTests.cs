@@ -31,7 +31,7 @@ namespace Tests
             Game.Run("wait 5");
             Assert.Equal(Ship.Speed.Full, s.GetSpeedSetting());
             Assert.InRange(Game.Forward(s), 10.9f, 11.1f);
-            Game.Run("wait 3"); // the sail alone would carry it past the target
+            Game.Run("wait 3"); // and stays there
             Assert.InRange(Game.Forward(s), 10.9f, 11.1f);
             Game.Run("hold Left 0.1");
             Assert.Equal(-1f, s.GetRudderValue());
