@@ -12,15 +12,6 @@ namespace Tests
 {
     public class BoardTests
     {
-        internal static string Out(Action a)
-        {
-            var old = Console.Out;
-            var w = new StringWriter();
-            Console.SetOut(w);
-            try { a(); } finally { Console.SetOut(old); }
-            return w.ToString();
-        }
-
         static object Call(Type t, string m, params object[] a) => AccessTools.Method(t, m).Invoke(null, a);
         static void Near(Vector3 want, Vector3 got) => Assert.True(Vector3.Distance(want, got) < 1e-3f, want + " vs " + got);
         static string Recipe(Piece p) => string.Join(", ", p.m_resources.Select(r => r.m_resItem.name + " " + r.m_amount));
@@ -95,11 +86,11 @@ namespace Tests
             try
             {
                 db.m_items.Remove(silver);
-                string log = Out(() => Call(typeof(Board), "AddToHammer", db));
+                string log = Game.Out(() => Call(typeof(Board), "AddToHammer", db));
                 Assert.Equal("FineWood 10, WolfPelt 4, Needle 5", Recipe(pc));
                 Assert.Contains("[board] recipe item not found: Silver", log);
             }
-            finally { db.m_items.Insert(i, silver); Out(() => Call(typeof(Board), "AddToHammer", db)); }
+            finally { db.m_items.Insert(i, silver); Game.Out(() => Call(typeof(Board), "AddToHammer", db)); }
             Assert.Equal(4, pc.m_resources.Length);
         }
 
@@ -113,9 +104,9 @@ namespace Tests
             bool was = Data.Loaded;
             try
             {
-                string log = Out(() => Assert.Null(Call(typeof(Board), "Build", empty)));
+                string log = Game.Out(() => Assert.Null(Call(typeof(Board), "Build", empty)));
                 Data.Loaded = false;
-                log += Out(() => Assert.Null(Call(typeof(Board), "Build", ZNetScene.instance)));
+                log += Game.Out(() => Assert.Null(Call(typeof(Board), "Build", ZNetScene.instance)));
                 Assert.Contains("[board] the game's raft was not found: no board.", log);
                 Assert.Contains("[board] no board data: the board is not added.", log);
             }
@@ -132,7 +123,7 @@ namespace Tests
             Transform m = new GameObject("wk_model").transform;
             m.SetParent(root, false);
             Bounds h = default;
-            string log = Out(() => BoardModel.Build(m, 0, out h));
+            string log = Game.Out(() => BoardModel.Build(m, 0, out h));
             return (m, h, log);
         }
 

@@ -19,21 +19,21 @@ namespace Tests
         // Runs the commands and gives back what they printed; the plug-in and world start on the first call.
         public static string Run(params string[] commands)
         {
+            if (!_started)
+            {
+                _started = true;
+                LoadLog = Out(() => { Host.Load(); Host.StartWorld(); });
+            }
+            return Out(() => { foreach (string c in commands) Host.Run(c); });
+        }
+
+        // What the action printed to the console.
+        public static string Out(Action a)
+        {
             var old = Console.Out;
             var log = new StringWriter();
             Console.SetOut(log);
-            try
-            {
-                if (!_started)
-                {
-                    _started = true;
-                    Host.Load();
-                    Host.StartWorld();
-                    LoadLog = log.ToString();
-                }
-                foreach (string c in commands) Host.Run(c);
-            }
-            finally { Console.SetOut(old); }
+            try { a(); } finally { Console.SetOut(old); }
             return log.ToString();
         }
 

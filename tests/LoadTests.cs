@@ -24,9 +24,9 @@ namespace Tests
             int n = Data.Pieces.Count;
             try
             {
-                string log = BoardTests.Out(() => Data.Load(dir));
+                string log = Game.Out(() => Data.Load(dir));
                 File.WriteAllText(Path.Combine(dir, "board.json"), "{\"pieces\": [1 2]}");
-                log += BoardTests.Out(() => Data.Load(dir));
+                log += Game.Out(() => Data.Load(dir));
                 Assert.Matches(@"\[Error *: Wavekeeper\] \[data\] could not read the board files next to the dll: .*board\.json", log);
                 Assert.Contains("[data] could not read the board files next to the dll: expected ',' or ']' at", log);
                 Assert.DoesNotContain("[data] board ", log);
