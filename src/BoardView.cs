@@ -102,6 +102,12 @@ namespace Wavekeeper
             }
         }
 
+        // The sail's copy is this board's own, so it goes with the board.
+        private void OnDestroy()
+        {
+            if (_sailMesh != null) { Object.Destroy(_sailMesh); }
+        }
+
         // Only the rider drives the board, and shares the pose moments with the
         // other players
         private void Update()

@@ -1,5 +1,5 @@
 // Stand-in for Unity's object model (UnityEngine): objects, game objects, components, transforms, time,
-// the frame loop and plain rigid-body physics. Written for this project from what src/ calls, not Unity's code.
+// the frame loop (OnDestroy included) and plain rigid-body physics. Written for this project from what src/ calls, not Unity's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -147,7 +147,7 @@ namespace UnityEngine
         internal override void Kill()
         {
             foreach (Transform c in transform.kids.ToArray()) c.gameObject.Kill();
-            foreach (Component c in comps) c.destroyed = true;
+            foreach (Component c in comps) { Loop.Destroyed(c); c.destroyed = true; }
             transform.SetParent(null, false);
             base.Kill();
             Loop.All.RemoveAll(c => ReferenceEquals(c.go, this));
@@ -233,6 +233,7 @@ namespace UnityEngine
         internal override void Kill()
         {
             if (this is Transform) { go.Kill(); return; }
+            Loop.Destroyed(this);
             base.Kill();
             go.comps.Remove(this);
             Loop.All.Remove(this);
@@ -425,6 +426,12 @@ namespace UnityEngine
             foreach (Transform k in go.transform.kids.ToArray()) Wake(k.gameObject);
         }
 
+        // OnDestroy, once, for a behaviour that woke, as it is destroyed.
+        internal static void Destroyed(Component c)
+        {
+            if (c is MonoBehaviour && c.awoken && !c.destroyed) Send(c, "OnDestroy");
+        }
+
         private static void Send(Component c, string message)
         {
             MethodInfo m;
@@ -461,8 +468,13 @@ namespace UnityEngine
             Broadcast("LateUpdate");
             GUI.BeginFrame();
             Broadcast("OnGUI");
-            foreach (Object o in Doomed.ToArray()) o.Kill();
-            Doomed.Clear();
+            // What OnDestroy destroys in turn goes in the same frame.
+            while (Doomed.Count > 0)
+            {
+                Object[] now = Doomed.ToArray();
+                Doomed.Clear();
+                foreach (Object o in now) o.Kill();
+            }
             Input.EndFrame();
         }
 

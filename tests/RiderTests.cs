@@ -52,6 +52,12 @@ namespace Tests
             Assert.Equal(Ship.Speed.Stop, ship.GetSpeedSetting());
             Assert.InRange(stop, 0.001f, 0.05f);
             Assert.True(rig[1] > 3 * stop && rig[1] > 0.15f, rig[1] + " vs " + stop);
+
+            // The sail's own copy of its mesh goes with the board.
+            Mesh sail = Utils.FindChild(ship.transform, "wk_sail").GetComponent<MeshFilter>().sharedMesh;
+            Object.Destroy(ship.gameObject);
+            Game.Run("wait 0.1");
+            Assert.True(sail == null);
         }
 
         static Transform Chain()
