@@ -57,7 +57,11 @@ namespace Wavekeeper {
                     if (!(r is MeshRenderer) && !(r is SkinnedMeshRenderer)) continue;
                     Matrix4x4 mx;
                     Mesh mesh = MeshOf(r, inst.transform, out mx);
-                    if (mesh == null || mesh.vertexCount == 0) continue;
+                    if (mesh == null) continue;
+                    // A baked mesh is this walk's own copy, destroyed once its arrays are read.
+                    MeshFilter own = r.GetComponent<MeshFilter>();
+                    bool baked = own == null || mesh != own.sharedMesh;
+                    if (mesh.vertexCount == 0) { if (baked) Object.DestroyImmediate(mesh); continue; }
                     Material[] mats = r.sharedMaterials;
                     Vector3[] vs = mesh.vertices;
                     Vector2[] us = mesh.uv;
@@ -101,6 +105,7 @@ namespace Wavekeeper {
                             ByTexture[p.Tex] = mat;
                         result.Add(p);
                     }
+                    if (baked) Object.DestroyImmediate(mesh);
                 }
             } catch (System.Exception e) {
                 Plugin.Log.LogWarning("[parts] " + prefabName + ": " + e);
@@ -154,7 +159,9 @@ namespace Wavekeeper {
                 sk.sharedMesh = m;
                 Mesh baked = new Mesh();
                 sk.BakeMesh(baked);
-                return baked.vertexCount > 0 ? baked : null;
+                if (baked.vertexCount > 0) return baked;
+                Object.DestroyImmediate(baked);
+                return null;
             } catch (System.Exception e) {
                 Plugin.Log.LogWarning("[parts] locked mesh " + m.name + ": " + e.Message);
                 return null;
