@@ -136,29 +136,34 @@ namespace Wavekeeper {
             string file;
             if (done.TryGetValue(name, out file)) return file;
             file = GameParts.Safe(name) + ".png";
+            // Another name that gives the same file name gets a number, so neither PNG overwrites
+            // the other.
+            for (int i = 2; done.ContainsValue(file); i++) file = GameParts.Safe(name) + "_" + i + ".png";
+            // The active render target is put back so the game's own rendering is not left
+            // pointing at rt; rt and tex are let go even when a step throws.
+            RenderTexture prev = RenderTexture.active, rt = null;
+            Texture2D tex = null;
             try {
                 // Each side is clamped on its own, and Blit stretches to fit. A 2048x1024 texture
                 // becomes 1024x1024.
                 int w = Mathf.Min(MaxTex, t.width), h = Mathf.Min(MaxTex, t.height);
                 // Copying through a render texture also reads textures the CPU cannot access
                 // directly.
-                RenderTexture rt = RenderTexture.GetTemporary(w, h, 0,
+                rt = RenderTexture.GetTemporary(w, h, 0,
                     RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
-                // The active render target is put back so the game's own rendering is not left
-                // pointing at rt.
-                RenderTexture prev = RenderTexture.active;
                 Graphics.Blit(t, rt);
                 RenderTexture.active = rt;
-                Texture2D tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
+                tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
                 tex.ReadPixels(new Rect(0, 0, w, h), 0, 0);
                 tex.Apply();
-                RenderTexture.active = prev;
-                RenderTexture.ReleaseTemporary(rt);
                 File.WriteAllBytes(Path.Combine(texDir, file), tex.EncodeToPNG());
-                Object.Destroy(tex);
             } catch (System.Exception e) {
                 Plugin.Log.LogWarning("[export] texture " + name + ": " + e.Message);
                 file = "";
+            } finally {
+                RenderTexture.active = prev;
+                if (rt != null) RenderTexture.ReleaseTemporary(rt);
+                if (tex != null) Object.Destroy(tex);
             }
             done[name] = file;
             return file;
