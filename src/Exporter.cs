@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace Wavekeeper {
