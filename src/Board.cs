@@ -206,8 +206,8 @@ namespace Wavekeeper
 				BoxCollider b = c as BoxCollider;
 				if (b == null || !b.isTrigger || b == ship.m_floatCollider)
 					continue;
-				b.center = new Vector3(bounds.center.x, 1.6999999f, bounds.center.z);
-				b.size = new Vector3(Mathf.Max(Steer, bounds.size.x + 0.8f), 3f, bounds.size.z + ForwardDamping);
+				b.center = new Vector3(bounds.center.x, 1.7f, bounds.center.z);
+				b.size = new Vector3(Mathf.Max(1.6f, bounds.size.x + 0.8f), 3f, bounds.size.z + 0.6f);
 			}
 
 			ShipControlls ctl = ship.m_shipControlls != null ? ship.m_shipControlls : go.GetComponentInChildren<ShipControlls>(true);

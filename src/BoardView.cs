@@ -48,7 +48,7 @@ namespace Wavekeeper
             // at 3.3, so a full air pose takes about 0.15 s to reach and 0.3 s to leave; whip
             // swings fully in about 0.08 s.
             _moments.TryGetValue(p, out Vector3 cur);
-            cur.x = Mathf.MoveTowards(cur.x, target.x, 5.0f * dt);
+            cur.x = Mathf.MoveTowards(cur.x, target.x, CrouchRate * dt);
             cur.y = Mathf.MoveTowards(cur.y, target.y, (target.y > cur.y ? AirRate : AirOutRate) * dt);
             cur.z = Mathf.MoveTowards(cur.z, target.z, WhipRate * dt);
             _moments[p] = cur;
@@ -97,7 +97,7 @@ namespace Wavekeeper
             {
                 // Replaces the centre of mass Unity derives from the colliders with one under the
                 // hull centre, 0.5 m below the body's origin.
-                _body.centerOfMass = new Vector3(Board.HullCentre.x, -0.5f, Board.HullCentre.z);
+                _body.centerOfMass = new Vector3(Board.HullCentre.x, Board.WeightY, Board.HullCentre.z);
             }
         }
 

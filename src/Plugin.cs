@@ -279,7 +279,7 @@ internal static class Surf
   {
     // Switching ships, or coming back after Tick stopped running (the rider let go), drops any charge or jump held
     // before.
-    if (ship != _ship || Time.time - _tickAt > ComboStep) { _ship = ship; _charging = false; _charge = 0f; _jumping = false; }
+    if (ship != _ship || Time.time - _tickAt > 0.25f) { _ship = ship; _charging = false; _charge = 0f; _jumping = false; }
 
     _tickAt = Time.time;
     float now = Time.time;
@@ -301,7 +301,7 @@ internal static class Surf
       // the jump.
       if (!_enemy && now >= _nextEnemyCheck)
       {
-        _nextEnemyCheck = now + ComboStep;
+        _nextEnemyCheck = now + 0.25f;
         _enemy = EnemyNear(ship.transform.position);
       }
       // Past the first moments of the rise, coming back onto the water is a landing.
@@ -363,7 +363,7 @@ internal static class Surf
   {
     // _charging is only cleared inside Tick, so when Tick has not run for 0.25 s (no longer on the
     // ship) the bar is hidden instead of freezing on screen.
-    if (!_charging || Time.time - _tickAt > ComboStep || Hud.instance == null) return;
+    if (!_charging || Time.time - _tickAt > 0.25f || Hud.instance == null) return;
     var cur = Event.current;
     // OnGUI runs for several events per frame, and drawing happens only on Repaint.
     if (cur == null || cur.type != EventType.Repaint) return;
@@ -412,7 +412,7 @@ internal static class Surf
     _crest = Crest.Over(ship.transform.position);
     // Launch height is v²/2g, so √2 times the speed doubles it: 6 m/s reaches about 1.8 m, 8.5 m/s
     // about 3.7 m.
-    if (_crest) up *= Mathf.Sqrt(2f); // Over a crest the jump goes twice as high.
+    if (_crest) up *= Mathf.Sqrt(CrestHeight); // Over a crest the jump goes twice as high.
 
     Vector3 v = body.linearVelocity;
     // A falling hull has its downward speed cleared first, so the launch speed is never eaten by
@@ -482,7 +482,7 @@ internal static class Surf
     Pct = Mathf.Min(MaxPct, carried + add);
 
     // How long the rush lasts, capped.
-    float span = BaseSeconds + SecondsPerMeter * meters + (_enemy ? EnemySeconds : 0f) + ComboStep * 2f * (Combo - 1);
+    float span = BaseSeconds + SecondsPerMeter * meters + (_enemy ? EnemySeconds : 0f) + ComboSeconds * (Combo - 1);
     span = Mathf.Min(MaxSeconds, span);
     Until = now + span;
 
