@@ -325,7 +325,7 @@ namespace Wavekeeper
 		{
 			// Only the local player's release sends Stop and a centred rudder, so a released board
 			// does not keep sailing or turning.
-			Ship ship = (UnityEngine.Object)__instance == (UnityEngine.Object)Player.m_localPlayer ? __instance.GetControlledShip() : null;
+			Ship ship = __instance == Player.m_localPlayer ? __instance.GetControlledShip() : null;
 			if (ship == null || !IsBoard(ship))
 				return;
 			ZNetView nv = ship.GetComponent<ZNetView>();

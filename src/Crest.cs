@@ -120,8 +120,7 @@ namespace Wavekeeper
             f.Normalize();
             _axis = f;
             // Up crossed with forward gives the hull's right, flat on the water.
-            Vector3 s = Vector3.Cross(Vector3.up, f);
-            _side = s.normalized;
+            _side = Vector3.Cross(Vector3.up, f).normalized;
             _p = ship.transform.position + f * Ahead;
             _on = true;
             _used = false;
@@ -166,8 +165,7 @@ namespace Wavekeeper
             MeshRenderer mr = _go.AddComponent<MeshRenderer>();
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.receiveShadows = false;
-            Shader sh = Shader.Find("Sprites/Default");
-            _mat = new Material(sh);
+            _mat = new Material(Shader.Find("Sprites/Default"));
             _mat.mainTexture = Arrows();
             _mat.name = "wk_crest";
             mr.sharedMaterial = _mat;

@@ -18,7 +18,7 @@ internal static class MiniJson
   /// <summary>
   /// Anything after the first value is not read.
   /// </summary>
-  internal static object Parse(string s) { int i = 0; object v = Value(s, ref i); return v; }
+  internal static object Parse(string s) { int i = 0; return Value(s, ref i); }
   private static void Skip(string s, ref int i) { while (i < s.Length && char.IsWhiteSpace(s[i])) i++; }
 
   private static object Value(string s, ref int i)
@@ -504,9 +504,8 @@ internal static class Surf
   private static void Cheer(Ship ship)
   {
     Vector3 pos = ship.transform.position;
-    Quaternion flat = Quaternion.identity;
     if (ship.m_waterImpactEffect != null)
-      ship.m_waterImpactEffect.Create(pos, flat, null, 1f, -1, default(ZDOID));
+      ship.m_waterImpactEffect.Create(pos, Quaternion.identity, null, 1f, -1, default(ZDOID));
 
     var me = Player.m_localPlayer;
     Vector3 at = me != null ? me.transform.position + Vector3.up * 1.2f : pos;
