@@ -12,7 +12,7 @@ namespace Wavekeeper
         private Transform _rig, _attach, _gripL, _gripR, _footL, _footR, _sail;
         private readonly Dictionary<Player, RiderBones> _riders = new Dictionary<Player, RiderBones>();
         private readonly Dictionary<Player, Vector3> _moments = new Dictionary<Player, Vector3>();
-        private static readonly List<Player> Near = new List<Player>();
+        private static readonly List<Player> Seated = new List<Player>();
         private float _tilt, _wind;
         private Mesh _sailMesh;
         private Vector3[] _base;
@@ -41,7 +41,7 @@ namespace Wavekeeper
                 ZNetView nv = p.GetComponent<ZNetView>();
                 ZDO z = nv != null && nv.IsValid() ? nv.GetZDO() : null;
                 target = z != null
-                    ? new Vector3(z.GetFloat(KeyC, 0f), z.GetFloat(KeyA, 0f), z.GetFloat(KeyW, 0f))
+                    ? new Vector3(z.GetFloat(KeyCrouch, 0f), z.GetFloat(KeyAir, 0f), z.GetFloat(KeyWhip, 0f))
                     : Vector3.zero;
             }
             // A rider not seen before starts from zero. Air rises at 6.5 per second but eases out
@@ -57,15 +57,15 @@ namespace Wavekeeper
 
         private int _thin = -1;
 
-        private static Quaternion E(PoseKey k, string bone)
+        private static Quaternion KeyTurn(PoseKey k, string bone)
         {
             return k.Turns.TryGetValue(bone, out Vector3 v) ? Quaternion.Euler(v) : Quaternion.identity;
         }
 
         private const float MaxTilt = 5f;
-        private const string KeyC = "Wavekeeper_poseCrouch";
-        private const string KeyA = "Wavekeeper_poseAir";
-        private const string KeyW = "Wavekeeper_poseWhip";
+        private const string KeyCrouch = "Wavekeeper_poseCrouch";
+        private const string KeyAir = "Wavekeeper_poseAir";
+        private const string KeyWhip = "Wavekeeper_poseWhip";
         private const float CrouchRate = 5f;
         private const float AirRate = 6.5f;
         private const float AirOutRate = 3.3f;
@@ -127,9 +127,9 @@ namespace Wavekeeper
                 ZDO z = nv != null && nv.IsValid() ? nv.GetZDO() : null;
                 if (z != null)
                 {
-                    z.Set(KeyC, mom.x);
-                    z.Set(KeyA, mom.y);
-                    z.Set(KeyW, mom.z);
+                    z.Set(KeyCrouch, mom.x);
+                    z.Set(KeyAir, mom.y);
+                    z.Set(KeyWhip, mom.z);
                     // Recorded only after a write, so a frame without a ZDO tries again on the
                     // next frame.
                     _sent = mom;
@@ -162,15 +162,15 @@ namespace Wavekeeper
             float speed = _body != null ? _body.linearVelocity.magnitude : 0f;
             // A shared list, refilled each frame with only the players sitting at this board's
             // attach point.
-            Near.Clear();
+            Seated.Clear();
             foreach (Player p in Player.GetAllPlayers())
             {
                 if (p != null && p.IsAttached() && p.GetAttachPoint() == _attach)
                 {
-                    Near.Add(p);
+                    Seated.Add(p);
                 }
             }
-            foreach (Player p in Near)
+            foreach (Player p in Seated)
             {
                 Pose(p, speed, MomentsOf(p, dt));
             }
@@ -242,9 +242,9 @@ namespace Wavekeeper
             Quaternion q = Turn(a, b, w, bone);
             // The layers go on in a fixed order, crouch, air, whip, so a later layer at full
             // weight hides the earlier ones entirely, and a zero weight skips its layer.
-            if (wc > 0f) q = Quaternion.Slerp(q, E(kc, bone), wc);
-            if (wa > 0f) q = Quaternion.Slerp(q, E(ka, bone), wa);
-            if (ww > 0f) q = Quaternion.Slerp(q, E(kw, bone), ww);
+            if (wc > 0f) q = Quaternion.Slerp(q, KeyTurn(kc, bone), wc);
+            if (wa > 0f) q = Quaternion.Slerp(q, KeyTurn(ka, bone), wa);
+            if (ww > 0f) q = Quaternion.Slerp(q, KeyTurn(kw, bone), ww);
             return q;
         }
 
@@ -446,14 +446,14 @@ namespace Wavekeeper
             _thin = extent[0] <= extent[1] && extent[0] <= extent[2] ? 0 : extent[1] <= extent[2] ? 1 : 2;
             // Of the two in-plane axes, the one standing more upright in the rig
             // is taken as "across".
-            int upright = _thin != 0 ? 0 : 1;
-            int left = _thin == 2 ? 1 : 2;
+            int first = _thin != 0 ? 0 : 1;
+            int second = _thin == 2 ? 1 : 2;
             // Only the sail's own local rotation is consulted here, not the rig's.
-            int across = Mathf.Abs((_sail.localRotation * Axis(upright)).y) > Mathf.Abs((_sail.localRotation * Axis(left)).y)
-                ? upright : left;
+            int across = Mathf.Abs((_sail.localRotation * Axis(first)).y) > Mathf.Abs((_sail.localRotation * Axis(second)).y)
+                ? first : second;
             // The other direction on the plane of the sheet is the one the belly
             // is measured along.
-            int lower = across == left ? upright : left;
+            int along = across == second ? first : second;
             _w = new float[_base.Length];
             _chord = new float[_base.Length];
             _s = new float[_base.Length];
@@ -473,20 +473,20 @@ namespace Wavekeeper
                         // Edges that don't reach this height are skipped, as are edges level in
                         // this axis, whose crossing would divide by zero.
                         if ((pa - across0) * (pb - across0) > 0f || pa == pb) { continue; }
-                        float at = _base[a][lower] + (_base[b][lower] - _base[a][lower]) * (across0 - pa) / (pb - pa);
+                        float at = _base[a][along] + (_base[b][along] - _base[a][along]) * (across0 - pa) / (pb - pa);
                         lo = Mathf.Min(lo, at);
                         hi = Mathf.Max(hi, at);
                     }
                 }
                 // A vertex with no span keeps zero weight and stays where it is.
                 if (hi <= lo) { continue; }
-                float s = Mathf.Clamp01((_base[i][lower] - lo) / (hi - lo));
+                float s = Mathf.Clamp01((_base[i][along] - lo) / (hi - lo));
                 float across1 = Mathf.Clamp01((across0 - min[across]) / Mathf.Max(1e-6f, max[across] - min[across]));
                 // A half sine in each direction stands still at both ends, so the
                 // edges of the sail stay fixed.
                 _w[i] = Mathf.Sin(Mathf.PI * s) * Mathf.Pow(Mathf.Sin(Mathf.PI * across1), 0.5f);
                 // The chord is in scaled size, so the billow grows with the sail as drawn.
-                _chord[i] = (hi - lo) * _scale[lower];
+                _chord[i] = (hi - lo) * _scale[along];
                 _s[i] = s;
             }
         }
