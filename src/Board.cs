@@ -362,10 +362,10 @@ namespace Wavekeeper
 			Vector3 fwd = __instance.transform.forward;
 			fwd.y = 0f;
 			fwd.Normalize();
-			float fast = Vector3.Dot(___m_body.linearVelocity, fwd);
+			float forwardSpeed = Vector3.Dot(___m_body.linearVelocity, fwd);
 			// Forward damping is off while the board is below its wave target. This prefix runs
 			// before the ship's update, so that update already uses the new value.
-			__instance.m_dampingForward = target > 0f && fast < target ? 0f : BaseDampForward;
+			__instance.m_dampingForward = target > 0f && forwardSpeed < target ? 0f : BaseDampForward;
 		}
 
 		internal static float WaveTarget(Ship ship)
@@ -397,7 +397,7 @@ namespace Wavekeeper
 			Vector3 fwd = __instance.transform.forward;
 			fwd.y = 0f;
 			fwd.Normalize();
-			float fast = Vector3.Dot(___m_body.linearVelocity, fwd);
+			float forwardSpeed = Vector3.Dot(___m_body.linearVelocity, fwd);
 
 			float target = WaveTarget(__instance);
 			// Logged at most every 2 s, and only for the local rider.
@@ -413,12 +413,12 @@ namespace Wavekeeper
 					(Surf.BonusFor(__instance) * 100f).ToString("0") + "%, wind " +
 					(EnvMan.instance != null ? EnvMan.instance.GetWindIntensity().ToString("0.00") : "?"));
 			}
-			if (fast >= target)
+			if (forwardSpeed >= target)
 				return;
 			float accel = WaveAccel * (1f + Surf.BonusFor(__instance));
 			// Speed is added gradually. Example: target 8, forward 6, accel 3, step 0.02 s gives
 			// min(2, 0.06), which is 0.06 m/s per step, or about 3 m/s².
-			float push = Mathf.Min(target - fast, accel * fixedDeltaTime);
+			float push = Mathf.Min(target - forwardSpeed, accel * fixedDeltaTime);
 			___m_body.AddForce(fwd * push, ForceMode.VelocityChange);
 		}
 
@@ -428,13 +428,13 @@ namespace Wavekeeper
 			// The cross product is the axis that turns the board back upright. Its part along
 			// forward is the roll, which is pulled back while roll spin is damped. In the air,
 			// pitch is levelled as well.
-			Vector3 up = Vector3.Cross(t.up, Vector3.up);
+			Vector3 righting = Vector3.Cross(t.up, Vector3.up);
 			Vector3 fwd = t.forward;
-			Vector3 lean = fwd * Vector3.Dot(up, fwd);
+			Vector3 lean = fwd * Vector3.Dot(righting, fwd);
 			Vector3 spin = fwd * Vector3.Dot(body.angularVelocity, fwd);
 			Vector3 hold = lean * RollHold - spin * RollCalm;
 			if (Surf.InAir)
-				hold += (up - lean) * AirLevel;
+				hold += (righting - lean) * AirLevel;
 			body.AddTorque(hold, ForceMode.Acceleration);
 		}
 

@@ -20,7 +20,7 @@ internal static class BoardModel
         // origin.
         hull = default;
         var any = false;
-        Transform base_ = null;
+        Transform rig = null;
         var mats = new Dictionary<string, Material>();
         var n = 0;
 
@@ -38,16 +38,16 @@ internal static class BoardModel
             // that same rig whatever their own pivot.
             if (pd.Unit != "" && pd.HasPivot)
             {
-                if (base_ == null)
+                if (rig == null)
                 {
-                    base_ = new GameObject("wk_rig").transform;
-                    base_.SetParent(model, false);
-                    base_.localPosition = pd.Pivot;
+                    rig = new GameObject("wk_rig").transform;
+                    rig.SetParent(model, false);
+                    rig.localPosition = pd.Pivot;
                 }
-                parent = base_;
+                parent = rig;
                 // Data positions are model space, and the rig sits at the pivot, hence the
                 // subtraction.
-                local = pd.Pos - base_.localPosition;
+                local = pd.Pos - rig.localPosition;
             }
 
             var go = new GameObject($"wk_{part.Prefab}_{n}");
@@ -84,20 +84,20 @@ internal static class BoardModel
         // The height is at least 0.25, keeping the centre; a 0.1-tall hull becomes 0.25.
         hull.size = new Vector3(hull.size.x, Mathf.Max(0.25f, hull.size.y), hull.size.z);
 
-        if (base_ == null)
+        if (rig == null)
         {
-            base_ = new GameObject("wk_rig").transform;
-            base_.SetParent(model, false);
-            base_.localPosition = new Vector3(0, 1.3f, 0.35f);
+            rig = new GameObject("wk_rig").transform;
+            rig.SetParent(model, false);
+            rig.localPosition = new Vector3(0, 1.3f, 0.35f);
         }
 
         // markers for the hands and feet
-        Spot("wk_gripL", base_, Data.GripL - base_.localPosition);
-        Spot("wk_gripR", base_, Data.GripR - base_.localPosition);
+        Spot("wk_gripL", rig, Data.GripL - rig.localPosition);
+        Spot("wk_gripR", rig, Data.GripR - rig.localPosition);
         Spot("wk_footL", model, Data.FootL);
         Spot("wk_footR", model, Data.FootR);
 
-        Plugin.Debug($"[model] built {n} of {Data.Pieces.Count} pieces, rig joint {base_.localPosition}, hull {hull.center:0.00} size {hull.size:0.00}");
+        Plugin.Debug($"[model] built {n} of {Data.Pieces.Count} pieces, rig joint {rig.localPosition}, hull {hull.center:0.00} size {hull.size:0.00}");
     }
 
     private static void Spot(string name, Transform parent, Vector3 local)

@@ -4,14 +4,14 @@ using UnityEngine;
 
 internal class BoardUse : MonoBehaviour, Hoverable, Interactable
 {
-    private ShipControlls Helm;
+    private ShipControlls _helm;
     private float _lastLog;
     private void Awake()
     {
         var ship = GetComponentInParent<Ship>();
-        Helm = ship != null ? ship.m_shipControlls : null;
+        _helm = ship != null ? ship.m_shipControlls : null;
         // Without a ship's own helm, use any helm found under the root.
-        if (Helm == null) Helm = transform.root.GetComponentInChildren<ShipControlls>(true);
+        if (_helm == null) _helm = transform.root.GetComponentInChildren<ShipControlls>(true);
     }
 
     public string GetHoverText()
@@ -36,7 +36,7 @@ internal class BoardUse : MonoBehaviour, Hoverable, Interactable
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         // Riding is handed to the helm, and without a helm the use is refused.
-        var ok = Helm != null && Helm.Interact(user, hold, alt);
+        var ok = _helm != null && _helm.Interact(user, hold, alt);
         Plugin.Debug($"[use] E on the wishbone (hold {hold}): {(ok ? "asked to ride" : "refused")}");
         return ok;
     }
