@@ -184,14 +184,14 @@ namespace Wavekeeper
                 for (int x = 0; x < N; x++)
                 {
                     float u = (x + 0.5f) / N - 0.5f;   // across the band
-                    float vv = (y + 0.5f) / N;         // down the sheet
+                    float v = (y + 0.5f) / N;          // down the sheet
                     // The chevron's line rises from 0.384 at |u| = 0.36 to 0.78 at the centre.
                     float edge = 0.78f - Mathf.Abs(u) * 1.1f;
-                    float d = Mathf.Abs(vv - edge);
+                    float d = Mathf.Abs(v - edge);
                     // Fully opaque within 0.06 of the line, fading to nothing by 0.10; beyond |u|
                     // = 0.36 only the 0.18 background shows.
-                    float linez = Mathf.Abs(u) < 0.36f ? Mathf.Clamp01(1f - (d - 0.06f) / 0.04f) : 0f;
-                    float l = Mathf.Max(0.18f, linez * 0.85f);
+                    float line = Mathf.Abs(u) < 0.36f ? Mathf.Clamp01(1f - (d - 0.06f) / 0.04f) : 0f;
+                    float l = Mathf.Max(0.18f, line * 0.85f);
                     tex.SetPixel(x, y, new Color(1f, 1f, 1f, l));
                 }
             }
@@ -230,10 +230,10 @@ namespace Wavekeeper
             _mesh.RecalculateBounds();
             // A slow pulse in the opacity, faded out once the band is used, so
             // the thing reads as alive rather than pasted on.
-            float a2 = 0.45f + 0.12f * Mathf.Sin(now * 4f);
+            float alpha = 0.45f + 0.12f * Mathf.Sin(now * 4f);
             // After use it fades linearly to nothing over 0.6 s, when Tick clears it.
-            if (_used) { a2 *= Mathf.Clamp01(1f - (now - _usedAt) / 0.6f); }
-            _mat.color = new Color(1f, 0.85f, 0.2f, a2);
+            if (_used) { alpha *= Mathf.Clamp01(1f - (now - _usedAt) / 0.6f); }
+            _mat.color = new Color(1f, 0.85f, 0.2f, alpha);
             // Slide the arrows along the sheet
             _mat.mainTextureOffset = new Vector2(0f, -now * ArrowSpeed);
         }

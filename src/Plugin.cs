@@ -252,15 +252,15 @@ internal static class Surf
     // Crouch starts at 0.35 as soon as charging begins and reaches 1 at full load.
     float c = _charging ? Mathf.Lerp(0.35f, 1f, Charge01) : 0f;
     // A short dip right after landing.
-    float since = t - LandAt;
+    float sinceLand = t - LandAt;
     // The dip starts at 0.8 and falls to 0 over 0.30 s.
-    if (since >= 0 && since < 0.30f) c = Mathf.Max(c, 0.8f * (1f - since / 0.30f));
+    if (sinceLand >= 0 && sinceLand < 0.30f) c = Mathf.Max(c, 0.8f * (1f - sinceLand / 0.30f));
     // The airborne flag waits 0.12 s after the leap.
     float a = (_jumping && t - LeapAt > 0.12f) ? 1f : 0f;
-    float since2 = t - LeapAt;
+    float sinceLeap = t - LeapAt;
     // Example: 0.075 s after the leap j is 0.5, and at 0.45 s it is 0.5 again on the way down.
     // From 0.75 s on it is 0.
-    float j = 0f; if (since2 >= 0 && since2 < 0.15f) j = since2 / 0.15f; else if (since2 >= 0.15f) j = Mathf.Max(0f, 1f - (since2 - 0.15f) / 0.6f);
+    float j = 0f; if (sinceLeap >= 0 && sinceLeap < 0.15f) j = sinceLeap / 0.15f; else if (sinceLeap >= 0.15f) j = Mathf.Max(0f, 1f - (sinceLeap - 0.15f) / 0.6f);
     return new Vector3(c, a, j);
   }
 
@@ -400,7 +400,7 @@ internal static class Surf
     GUI.color = prev;
   }
 
-  private static void Leap(Ship ship, Rigidbody body, ZNetView nview, float c)
+  private static void Leap(Ship ship, Rigidbody body, ZNetView nview, float load)
   {
     // Only the body's owner moves it.
     if (body == null || nview == null || !nview.IsValid() || !nview.IsOwner())
@@ -408,7 +408,7 @@ internal static class Surf
       Plugin.Debug("[jump] not the board's owner: no jump");
       return;
     }
-    float up = Mathf.Lerp(UpMin, UpMax, c);
+    float up = Mathf.Lerp(UpMin, UpMax, load);
     _crest = Crest.Over(ship.transform.position);
     // Launch height is v²/2g, so √2 times the speed doubles it: 6 m/s reaches about 1.8 m, 8.5 m/s
     // about 3.7 m.
@@ -429,7 +429,7 @@ internal static class Surf
     _nextEnemyCheck = 0f;
     // _nextEnemyCheck of 0 lets the first airborne tick check again straight away.
     _enemy = EnemyNear(ship.transform.position);
-    Plugin.Debug("[jump] leap, load " + c.ToString("0.00") + ", up " + up.ToString("0.0") + " m/s, crest " + _crest + ", enemy " + _enemy);
+    Plugin.Debug("[jump] leap, load " + load.ToString("0.00") + ", up " + up.ToString("0.0") + " m/s, crest " + _crest + ", enemy " + _enemy);
   }
 
   // Carries the body's upward speed while airborne, under gravity.
@@ -610,8 +610,8 @@ internal static class RushHud
 
       var mark = slot.Find(Name);
       // Slots are reused for other effects, so a mark left from an earlier rush is hidden here.
-      bool isRush = statusEffects[i] is Rush && Surf.Combo > 1;
-      if (!isRush)
+      bool showMark = statusEffects[i] is Rush && Surf.Combo > 1;
+      if (!showMark)
       {
         if (mark != null) mark.gameObject.SetActive(false);
         continue;
