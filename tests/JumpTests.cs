@@ -1,4 +1,4 @@
-// Issue 5: the charge jump, the rush, crests and the combo mark, through the host's commands, and their rules.
+// The charge jump, the rush, crests and the combo mark, through the host's commands, and their rules.
 using System;
 using System.Globalization;
 using System.Linq;

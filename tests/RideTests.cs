@@ -1,4 +1,4 @@
-// Issue 4: riding and sailing the board, through the host's commands, and the rules the patches keep.
+// Riding and sailing the board, through the host's commands, and the rules the patches keep.
 using Example;
 using UnityEngine;
 using Wavekeeper;
