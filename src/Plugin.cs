@@ -188,6 +188,7 @@ internal static class Surf
   private const float HoldFull    = 2.0f;  // Holding at the top this long calls the jump off.
   private const float MinHeight   = 1.2f;  // Only a jump this high pays.
   private const float AfloatHeight= 0.5f;  // Below this height above the water the boat counts as afloat.
+  private const float TickGap     = 0.25f; // Tick counts as stopped once it has not run this long.
 
   // The bonus.
   private const float BasePct      = 10f;
@@ -279,7 +280,7 @@ internal static class Surf
   {
     // Switching ships, or coming back after Tick stopped running (the rider let go), drops any charge or jump held
     // before.
-    if (ship != _ship || Time.time - _tickAt > 0.25f) { _ship = ship; _charging = false; _charge = 0f; _jumping = false; }
+    if (ship != _ship || Time.time - _tickAt > TickGap) { _ship = ship; _charging = false; _charge = 0f; _jumping = false; }
 
     _tickAt = Time.time;
     float now = Time.time;
@@ -363,7 +364,7 @@ internal static class Surf
   {
     // _charging is only cleared inside Tick, so when Tick has not run for 0.25 s (no longer on the
     // ship) the bar is hidden instead of freezing on screen.
-    if (!_charging || Time.time - _tickAt > 0.25f || Hud.instance == null) return;
+    if (!_charging || Time.time - _tickAt > TickGap || Hud.instance == null) return;
     var cur = Event.current;
     // OnGUI runs for several events per frame, and drawing happens only on Repaint.
     if (cur == null || cur.type != EventType.Repaint) return;
